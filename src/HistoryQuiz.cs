@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using System.Xml.Linq;
 
 namespace HistoryQuiz {
     static class Program {
@@ -262,6 +263,99 @@ namespace HistoryQuiz {
         }
     }
 
+    // ============================ 读取表格文件 ============================
+    public static class Importer {
+        static readonly XNamespace X = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        static readonly XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+
+        /// <summary>读出第一张工作表：每行一个数组，空行也保留，单元格按列号放。</summary>
+        public static List<string[]> Read(string path) {
+            string ext = Path.GetExtension(path).ToLowerInvariant();
+            if (ext == ".csv" || ext == ".txt") return ParseText(Decode(File.ReadAllBytes(path)));
+            using (var fs = File.OpenRead(path))
+            using (var zip = new ZipArchive(fs)) {
+                var wb = Xml(zip, "xl/workbook.xml");
+                string id = (string)wb.Descendants(X + "sheet").First().Attribute(R + "id");
+                string target = (string)Xml(zip, "xl/_rels/workbook.xml.rels").Root.Elements()
+                    .First(e => (string)e.Attribute("Id") == id).Attribute("Target");
+                target = target.StartsWith("/") ? target.Substring(1) : "xl/" + target;
+                var shared = new List<string>();
+                if (zip.GetEntry("xl/sharedStrings.xml") != null)
+                    foreach (var si in Xml(zip, "xl/sharedStrings.xml").Root.Elements(X + "si")) shared.Add(Text(si));
+
+                var rows = new List<string[]>();
+                foreach (var row in Xml(zip, target).Descendants(X + "row")) {
+                    // 没有内容的行文件里不写，按行号补上空行
+                    int r = (int?)row.Attribute("r") ?? rows.Count + 1;
+                    while (rows.Count < r - 1) rows.Add(new string[0]);
+                    var cells = new List<string>();
+                    foreach (var c in row.Elements(X + "c")) {
+                        string cref = (string)c.Attribute("r");
+                        int col = cref == null ? cells.Count : Column(cref);
+                        while (cells.Count < col) cells.Add("");
+                        string t = (string)c.Attribute("t"), v = (string)c.Element(X + "v");
+                        cells.Add(t == "s" ? shared[int.Parse(v)] : t == "inlineStr" ? Text(c.Element(X + "is")) : (v ?? ""));
+                    }
+                    rows.Add(cells.ToArray());
+                }
+                return rows;
+            }
+        }
+
+        static XDocument Xml(ZipArchive zip, string name) {
+            using (var s = zip.GetEntry(name).Open()) return XDocument.Load(s);
+        }
+
+        // 富文本的各段连起来；注音（rPh）不算
+        static string Text(XElement e) {
+            return string.Concat(e.Descendants(X + "t").Where(t => t.Parent.Name != X + "rPh").Select(t => t.Value));
+        }
+
+        static int Column(string cref) {
+            int col = 0;
+            foreach (char ch in cref.TakeWhile(char.IsLetter)) col = col * 26 + (char.ToUpperInvariant(ch) - 'A' + 1);
+            return col - 1;
+        }
+
+        // UTF-8（可带 BOM）；不是合法 UTF-8 的按 GBK 读（中文 Excel 另存的 CSV）
+        static string Decode(byte[] bytes) {
+            try { return new UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF'); }
+            catch (DecoderFallbackException) { return Encoding.GetEncoding(936).GetString(bytes); }
+        }
+
+        static List<string[]> ParseText(string text) {
+            var rows = new List<string[]>();
+            var lines = text.Replace("\r\n", "\n").Split('\n');
+            int n = lines.Length > 0 && lines[lines.Length - 1].Length == 0 ? lines.Length - 1 : lines.Length;
+            for (int i = 0; i < n; i++) {
+                string line = lines[i];
+                // 引号里的换行属于同一格：接上下一行
+                while (line.Count(ch => ch == '"') % 2 == 1 && i + 1 < n) line += "\n" + lines[++i];
+                // 含制表符的行按 Excel 粘贴的格式拆，其余按逗号
+                rows.Add(SplitLine(line, line.IndexOf('\t') >= 0 ? '\t' : ','));
+            }
+            return rows;
+        }
+
+        static string[] SplitLine(string line, char sep) {
+            var cells = new List<string>();
+            var cell = new StringBuilder();
+            bool quoted = false;
+            for (int i = 0; i < line.Length; i++) {
+                char ch = line[i];
+                if (quoted) {
+                    if (ch != '"') cell.Append(ch);
+                    else if (i + 1 < line.Length && line[i + 1] == '"') { cell.Append('"'); i++; }
+                    else quoted = false;
+                } else if (ch == '"') quoted = true;
+                else if (ch == sep) { cells.Add(cell.ToString()); cell.Clear(); }
+                else cell.Append(ch);
+            }
+            cells.Add(cell.ToString());
+            return cells.ToArray();
+        }
+    }
+
     // ============================ 判题 ============================
     public static class Answer {
         // 把各种时间写法规范成统一形式：全角转半角、中文数字转阿拉伯数字、年月日转为点分、区间统一为“~”
@@ -357,4 +451,5 @@ namespace HistoryQuiz {
             return input.Trim().Length > 0 && Normalize(input) == Normalize(expected);
         }
     }
+
 }
