@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -452,4 +454,44 @@ namespace HistoryQuiz {
         }
     }
 
+    // ============================ 检查更新 ============================
+    public static class Updater {
+        // 环境变量 HISTORYQUIZ_UPDATE_BASE 可把更新站点指向别处（如本机的测试服务器）
+        static string Base {
+            get { return (Environment.GetEnvironmentVariable("HISTORYQUIZ_UPDATE_BASE") ?? AppInfo.UpdateBase).TrimEnd('/') + "/"; }
+        }
+        static string Exe {
+            get { return Application.ExecutablePath; }
+        }
+
+        // 删除上次更新留下的旧程序
+        public static void CleanupOld() {
+            try { File.Delete(Exe + ".old"); } catch { }
+        }
+
+        /// <summary>manual：用户点了“检查更新”，结果和失败都显示在状态栏；启动时的检查只在有新版本时出声。</summary>
+        public static async void CheckAsync(MainForm owner, bool manual) {
+            try {
+                string latest;
+                using (var wc = new WebClient()) latest = (await wc.DownloadStringTaskAsync(Base + "version.txt")).Trim();
+                if (new Version(latest) <= new Version(AppInfo.Version)) {
+                    if (manual) owner.SetStatus("已是最新版本 " + AppInfo.Version, Color.FromArgb(31, 154, 62));
+                    return;
+                }
+                if (MessageBox.Show(owner, "发现新版本 " + latest + "（当前 " + AppInfo.Version + "），现在更新吗？", "检查更新",
+                        MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                owner.SetStatus("正在下载新版本 " + latest + "……", Color.DimGray);
+                string fresh = Exe + ".new";
+                using (var wc = new WebClient()) await wc.DownloadFileTaskAsync(Base + "HistoryQuiz.exe", fresh);
+                // 运行中的程序先挪开，新程序放到原处再启动
+                File.Delete(Exe + ".old");
+                File.Move(Exe, Exe + ".old");
+                File.Move(fresh, Exe);
+                Process.Start(new ProcessStartInfo(Exe) { UseShellExecute = false });
+                owner.Close();
+            } catch (Exception ex) {
+                if (manual) owner.SetStatus("检查更新失败：" + ex.Message, Color.FromArgb(210, 48, 48));
+            }
+        }
+    }
 }
