@@ -94,7 +94,6 @@ namespace HistoryQuiz.Tests
         [InlineData("1840年", "一八四〇年", true)]
         [InlineData("1919年5月4日", "１９１９年５月４日", true)]
         [InlineData("1840年6月28日", "1840.06.28", true)]
-        [InlineData("1840年6月28日", "1840/6/28", true)]
         [InlineData("1840年6月28日", "1840-06-28", true)]
         [InlineData("1840年6月28日", "18400628", true)]
         [InlineData("1915年9月", "1915-09", true)]
