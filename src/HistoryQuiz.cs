@@ -236,7 +236,7 @@ namespace HistoryQuiz {
             Action<string> Add = m => { if (++problems <= MaxErrors) errors.Add(m); };
 
             for (int r = start; r < rows.Count; r++) {
-                string time = Cell(rows[r], timeCol);
+                string time = Regex.Replace(Cell(rows[r], timeCol), "[\\t\\r\\n]+", " ");
                 // 末尾的标点易由 CSV 粘贴带入：只清末尾，不动句中
                 string ev = Regex.Replace(Cell(rows[r], evCol), @"[，,。;；、\s]+$", "");
                 ev = Regex.Replace(ev, "[\\t\\r\\n]+", " ");

@@ -243,6 +243,8 @@ namespace HistoryQuiz
 
             // Layout is suspended so the rebuild of all rows is laid out once.
             grid.SuspendLayout();
+            // The last round's cells and labels are disposed with their handles.
+            for (int i = grid.Controls.Count - 1; i >= 0; i--) grid.Controls[i].Dispose();
             grid.Controls.Clear();
             grid.RowStyles.Clear();
             cells.Clear();

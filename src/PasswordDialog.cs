@@ -83,7 +83,8 @@ namespace HistoryQuiz
             // The dialog has no window yet, so the scale is read from the screen's DPI.
             using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) s = g.DpiX / 96f;
             // The result is true only after a password passes Check.
-            using (PasswordDialog d = new PasswordDialog(title, new Font("Microsoft YaHei UI", 10.5f), s))
+            using (Font f = new Font("Microsoft YaHei UI", 10.5f))
+            using (PasswordDialog d = new PasswordDialog(title, f, s))
                 return d.ShowDialog(owner) == DialogResult.OK;
         }
     }
