@@ -247,8 +247,7 @@ namespace HistoryQuiz {
                 // merged or blank-repeat layouts. If no earlier time exists, the row is an error.
                 if (time.Length > 0) prevTime = time;
                 else if (prevTime.Length == 0) { Add("第 " + num + " 行：缺少时间"); continue; }
-                var stEv = Answer.Normalize(prevTime);
-                if (!Regex.IsMatch(stEv, @"\d")) { Add("第 " + num + " 行：时间“" + Short(prevTime) + "”不是有效的时间"); continue; }
+                if (!Regex.IsMatch(Answer.Normalize(prevTime), @"\d")) { Add("第 " + num + " 行：时间“" + Short(prevTime) + "”不是有效的时间"); continue; }
                 if (Regex.IsMatch(Answer.Normalize(ev), @"^[\d.~]+$")) { Add("第 " + num + " 行：事件“" + Short(ev) + "”看起来是时间，请检查列的顺序（时间在前、事件在后）"); continue; }
                 // Duplicates are detected by the cleaned event text only. The first occurrence
                 // keeps its row number for the message.
