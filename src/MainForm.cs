@@ -482,7 +482,7 @@ namespace HistoryQuiz
                         "“" + System.IO.Path.GetFileName(dlg.FileName) + "”未导入，发现以下问题：\n\n" +
                         string.Join("\n", errors) +
                         "\n\n格式要求：第一列为时间、第二列为事件，第一行可以是“时间 / 事件”表头；至少 " +
-                        10 + " 条，事件不能重复。",
+                        Bank.MinItems + " 条，事件不能重复。",
                         "题库格式错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
