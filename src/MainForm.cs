@@ -31,7 +31,7 @@ namespace HistoryQuiz
         private List<QItem> round;                 // 本轮题目（事件顺序即显示顺序）
         private readonly List<TimeCell> cells = new List<TimeCell>();
         private readonly List<Label[]> eventLabels = new List<Label[]>();
-        private int left;
+        private int secondsLeft;
 
         public MainForm()
         {
@@ -62,11 +62,11 @@ namespace HistoryQuiz
             // first second and ends on the tick that reaches 0.
             timer.Tick += (s, e) =>
             {
-                left--;
+                secondsLeft--;
                 ShowTime();
                 // Finish stops the timer and clears round, so the tick cannot finish the same
                 // round twice.
-                if (left <= 0) Finish(true);
+                if (secondsLeft <= 0) Finish(true);
             };
 
             // Bank.Load also reports where the bank came from, which is shown in the bottom bar.
@@ -271,7 +271,7 @@ namespace HistoryQuiz
             // empty list.
             LayoutGrid();
 
-            left = AppInfo.Seconds;
+            secondsLeft = AppInfo.Seconds;
             ShowTime();
             SetStatus("", Color.DimGray);
             btnStart.Enabled = false;
@@ -406,7 +406,7 @@ namespace HistoryQuiz
 
         private void ShowIdle()
         {
-            left = AppInfo.Seconds;
+            secondsLeft = AppInfo.Seconds;
             ShowTime();
             grid.Visible = false;
             lblHint.Visible = true;
@@ -414,8 +414,8 @@ namespace HistoryQuiz
 
         private void ShowTime()
         {
-            lblTime.Text = left.ToString();
-            lblTime.ForeColor = (left <= 10 && round != null) ? Color.FromArgb(224, 60, 60) : Color.FromArgb(34, 34, 34);
+            lblTime.Text = secondsLeft.ToString();
+            lblTime.ForeColor = (secondsLeft <= 10 && round != null) ? Color.FromArgb(224, 60, 60) : Color.FromArgb(34, 34, 34);
         }
 
         public void SetStatus(string text, Color color)

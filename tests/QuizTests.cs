@@ -48,7 +48,7 @@ namespace HistoryQuiz.Tests
             {
                 f.Show();
                 Ui.Field<RoundButton>(f, "btnStart").PerformClick();
-                f.GetType().GetField("left", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, 1);
+                f.GetType().GetField("secondsLeft", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, 1);
                 Ui.Pump(() => Ui.Field<List<QItem>>(f, "round") == null, 5000);
                 Assert.Equal("时间到！有填写错误　答对 0 / 10", Ui.Field<Label>(f, "lblStatus").Text);
             }
