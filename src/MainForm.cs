@@ -10,10 +10,10 @@ namespace HistoryQuiz
     {
         /// <summary>
         /// Scale from 96-dpi layout units to real pixels. Every size goes through Px, so at 144 dpi
-        /// S is 1.5 and Px(104) gives 156.
+        /// scale is 1.5 and Px(104) gives 156.
         /// </summary>
-        private readonly float S;
-        private int Px(double v) { return (int)Math.Round(v * S); }
+        private readonly float scale;
+        private int Px(double v) { return (int)Math.Round(v * scale); }
 
         private readonly Font fontEvent, fontInput, fontSmall, fontTimer, fontButton, fontStatus, fontUi;
 
@@ -36,8 +36,8 @@ namespace HistoryQuiz
         public MainForm()
         {
             // The scale must be read before BuildLayout, because every size set there depends on
-            // S.
-            using (Graphics g0 = this.CreateGraphics()) S = g0.DpiX / 96f;
+            // scale.
+            using (Graphics g = this.CreateGraphics()) scale = g.DpiX / 96f;
             const string face = "Microsoft YaHei UI";
             fontUi = new Font(face, 10.5f);
             fontEvent = new Font(face, 14f);
@@ -282,7 +282,7 @@ namespace HistoryQuiz
 
         private TimeCell NewCell()
         {
-            TimeCell c = new TimeCell(fontInput, fontSmall, S)
+            TimeCell c = new TimeCell(fontInput, fontSmall, scale)
             {
                 Dock = DockStyle.Fill, Margin = new Padding(Px(4), Px(6), Px(4), Px(6)),
             };
