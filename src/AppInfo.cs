@@ -1,7 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Windows.Forms;
-
 namespace HistoryQuiz
 {
     // 版本与题库规则集中在这里
